@@ -94,7 +94,7 @@ namespace BelmeNo
                 LABEL_PROGRESS.Text = "";
 
                 const string name = "resource_lastest.zip";
-                string resouceUri = string.Format("{0}{1}", this.UpdateUri, name);
+                string resourceUri = string.Format("{0}{1}", this.UpdateUri, name);
                 string savePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"resource\update", name);
 
                 this.LABEL_UPDATE_TIP.Text = string.Format("正在下载最新资源包...");
@@ -115,7 +115,7 @@ namespace BelmeNo
                 RalvivioWebClient.Client.DownloadFileCompleted += completed;
                 try
                 {
-                    await RalvivioWebClient.DownloadFile(resouceUri, savePath);
+                    await RalvivioWebClient.DownloadFile(resourceUri, savePath);
                 }
                 catch (Exception exp)
                 {
@@ -131,8 +131,8 @@ namespace BelmeNo
 
                 this.PROGRESS_UPDATE.Value = (50);
                 this.LABEL_UPDATE_TIP.Text = string.Format("正在解压资源包...");
-                string UnZippPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"resource\update");
-                ZipFile.ExtractToDirectory(savePath, UnZippPath);
+                string unzipPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"resource\update");
+                ZipFile.ExtractToDirectory(savePath, unzipPath);
                 //删除文件
                 File.Delete(savePath);
 
@@ -140,12 +140,12 @@ namespace BelmeNo
                 this.LABEL_UPDATE_TIP.Text = string.Format("正在替换资源包...");
 
                 //替换
-                string[] files = Directory.GetFiles(UnZippPath);
+                string[] files = Directory.GetFiles(unzipPath);
                 foreach (string f in files)
                 {
                     string fn = f;
-                    string copydir = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"resource", Path.GetFileName(fn));
-                    File.Copy(fn, copydir, true);
+                    string copyPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"resource", Path.GetFileName(fn));
+                    File.Copy(fn, copyPath, true);
                 }
 
                 //删除文件 
