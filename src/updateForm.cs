@@ -97,8 +97,8 @@ namespace BelmeNo
                 string resourceUri = string.Format("{0}{1}", this.UpdateUri, name);
                 string savePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"resource\update", name);
 
-                this.LABEL_UPDATE_TIP.Text = string.Format("正在下载最新资源包...");
-                this.PROGRESS_UPDATE.Value = (25);
+                this.LABEL_UPDATE_TIP.Text = "正在下载最新资源包...";
+                this.PROGRESS_UPDATE.Value = 25;
                 AsyncCompletedEventHandler completed = (s, e) =>
                 {
                     this.LABEL_PROGRESS.Text = "";
@@ -119,7 +119,7 @@ namespace BelmeNo
                 }
                 catch (Exception exp)
                 {
-                    this.PROGRESS_UPDATE.Value = (100);
+                    this.PROGRESS_UPDATE.Value = 100;
                     this.LABEL_UPDATE_TIP.Text = string.Format("下载错误：{0}", exp.Message);
                     return;
                 }
@@ -129,23 +129,22 @@ namespace BelmeNo
                     RalvivioWebClient.Client.DownloadFileCompleted -= completed;
                 }
 
-                this.PROGRESS_UPDATE.Value = (50);
-                this.LABEL_UPDATE_TIP.Text = string.Format("正在解压资源包...");
+                this.PROGRESS_UPDATE.Value = 50;
+                this.LABEL_UPDATE_TIP.Text = "正在解压资源包...";
                 string unzipPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"resource\update");
                 ZipFile.ExtractToDirectory(savePath, unzipPath);
                 //删除文件
                 File.Delete(savePath);
 
-                this.PROGRESS_UPDATE.Value = (75);
-                this.LABEL_UPDATE_TIP.Text = string.Format("正在替换资源包...");
+                this.PROGRESS_UPDATE.Value = 75;
+                this.LABEL_UPDATE_TIP.Text = "正在替换资源包...";
 
                 //替换
                 string[] files = Directory.GetFiles(unzipPath);
                 foreach (string f in files)
                 {
-                    string fn = f;
-                    string copyPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"resource", Path.GetFileName(fn));
-                    File.Copy(fn, copyPath, true);
+                    string copyPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"resource", Path.GetFileName(f));
+                    File.Copy(f, copyPath, true);
                 }
 
                 //删除文件 
@@ -153,7 +152,7 @@ namespace BelmeNo
                 this.DeleteAllUpdateFiles();
 
                 this.PROGRESS_UPDATE.Value = 100;
-                this.LABEL_UPDATE_TIP.Text = string.Format("更新完成");
+                this.LABEL_UPDATE_TIP.Text = "更新完成";
             }
             catch (Exception exp)
             {
